@@ -50,7 +50,7 @@ namespace Resto.Front.Api.VtbSbpPlugin
           delim,
           qrMode,
           sizeDelim,
-          (byte)((bytes.Length >> 31)  ),
+          (byte)((bytes.Length >> 8)  ),
           (byte)((bytes.Length >>  0)),
         };
         data.AddRange(bytes);

@@ -335,7 +335,7 @@ namespace Resto.Front.Api.VtbSbpPlugin
                             // A bank-side cancellation is saved before throwing. The next Pay then
                             // sees CANCELED, cancels and returns the old order, and requests a new
                             // QR.
-                            if (stateResponse.data.state.ToLower() == "canceled")
+                            if (stateResponse.data.state?.ToLower() == "canceled")
                             {
                                 data.status = OrderStatusEnum.CANCELED;
                                 data.state = stateResponse.data;
@@ -343,26 +343,15 @@ namespace Resto.Front.Api.VtbSbpPlugin
                                 throw new PaymentActionFailedException("Оплата не прошла");
                             }
 
-                            // This reports the message from the original QR response, not from the
-                            // state response.
+                            // A failed state request reports the state response's own message.
                             if (stateResponse.data?.code != "RQ00000")
                             {
-                                throw new PaymentActionFailedException(Regex.Unescape(response.data?.message?.Replace("%", "\\") ?? "ERROR").Replace('\u0010', ' '));
+                                throw new PaymentActionFailedException(Regex.Unescape(stateResponse.data?.message?.Replace("%", "\\") ?? "ERROR").Replace('\u0010', ' '));
                             }
 
                         }
 
                     } while (!cancel);
-
-                    // The wait window stays open when the loop ended through cancel. It is then
-                    // closed only by the general catch, or replaced on the next Pay.
-                    if (!cancel && viewManager != null)
-                    {
-                        Application.Current.Dispatcher.Invoke(new Action(() =>
-                        {
-                            wait_window?.Close();
-                        }));
-                    }
 
                     // The state is read once more after the loop, because the loop may have ended
                     // on a timeout or cancellation without a final answer. With one initial
@@ -430,24 +419,25 @@ namespace Resto.Front.Api.VtbSbpPlugin
                 throw;
             } catch (Exception e)
             {
-                if (viewManager != null)
-                {
-                    Application.Current.Dispatcher.Invoke(new Action(() =>
-                    {
-                        wait_window?.Close();
-                    }));
-                }
                 PluginContext.Log.Error(e.ToString());
                 throw new PaymentActionFailedException(e.Message);
             }
             finally
             {
                 // payInProcess is cleared on every exit, so the saved state never shows a payment
-                // in progress once Pay has returned or thrown. The QR display is always hidden.
+                // in progress once Pay has returned or thrown. The QR display is always hidden,
+                // and the wait window is closed on every way out.
                 if (data?.payInProcess == true)
                 {
                     data.payInProcess = false;
                     VtbSbpPlugin.Storage.Save();
+                }
+                if (viewManager != null)
+                {
+                    Application.Current.Dispatcher.Invoke(new Action(() =>
+                    {
+                        wait_window?.Close();
+                    }));
                 }
                 Helper.Hide();
             }

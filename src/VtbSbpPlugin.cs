@@ -485,10 +485,9 @@ namespace Resto.Front.Api.VtbSbpPlugin
 						GetQrStateResponse state = response?.data;
 						PluginContext.Log.Info("статус заказа " + (state?.state ?? "<NULL>"));
 
-						// This comparison throws if a response arrives without a state, and the
-						// outer catch then ends the whole pass. The later branch uses ?. on both
-						// sides and does not throw.
-						if (state?.state.ToLower() == "canceled")
+						// A reply without a state is neither cancelled nor paid here, so the record
+						// stays NEW and the pass goes on to the other orders.
+						if (state?.state?.ToLower() == "canceled")
 						{
 							PluginContext.Log.Info("Cancel order");
 							a.status = OrderStatusEnum.CANCELED;
