@@ -33,9 +33,9 @@ namespace Front
     bool sessionsOpen;
 
     public IPaymentProcessor Processor;
-    readonly List<IChequeTaskProcessor> chequeProcessors = new List<IChequeTaskProcessor>();
-    readonly Dictionary<string, Func<string, object>> operations = new Dictionary<string, Func<string, object>>();
-    readonly List<(string caption, Action<(IViewManager, IReceiptPrinter)> handler)> buttons = new List<(string, Action<(IViewManager, IReceiptPrinter)>)>();
+    public readonly List<IChequeTaskProcessor> ChequeProcessors = new List<IChequeTaskProcessor>();
+    public readonly Dictionary<string, Func<string, object>> ExternalOperations = new Dictionary<string, Func<string, object>>();
+    public readonly List<(string caption, Action<(IViewManager, IReceiptPrinter)> handler)> MenuButtons = new List<(string, Action<(IViewManager, IReceiptPrinter)>)>();
 
     public readonly ChequePrinting<BillCheque> BillChequePrinting = new ChequePrinting<BillCheque>();
     public readonly ChequePrinting<CashCheque> CashChequePrinting = new ChequePrinting<CashCheque>();
@@ -126,22 +126,22 @@ namespace Front
 
     public IDisposable RegisterChequeTaskProcessor(IChequeTaskProcessor processor)
     {
-      chequeProcessors.Add(processor);
-      return Disposable.Create(() => chequeProcessors.Remove(processor));
+      ChequeProcessors.Add(processor);
+      return Disposable.Create(() => ChequeProcessors.Remove(processor));
     }
 
     /// <summary>An operation's argument is typed on the console: an order's number or id for a Guid, else the text itself.</summary>
     public IDisposable RegisterExternalOperation<TInput, TOutput>(string serviceName, string operationName, Func<(TInput, IOperationService), TOutput> handler)
     {
-      operations[operationName] = arg => handler(((TInput)(typeof(TInput) == typeof(Guid) ? (object)OrderId(arg) : arg), this));
-      return Disposable.Create(() => operations.Remove(operationName));
+      ExternalOperations[operationName] = arg => handler(((TInput)(typeof(TInput) == typeof(Guid) ? (object)OrderId(arg) : arg), this));
+      return Disposable.Create(() => ExternalOperations.Remove(operationName));
     }
 
     public IDisposable AddButtonToPluginsMenu(string caption, Action<(IViewManager vm, IReceiptPrinter rp)> handler)
     {
       var button = (caption, handler);
-      buttons.Add(button);
-      return Disposable.Create(() => buttons.Remove(button));
+      MenuButtons.Add(button);
+      return Disposable.Create(() => MenuButtons.Remove(button));
     }
     #endregion
 
@@ -203,9 +203,9 @@ namespace Front
       CashChequePrinting.Fire(order.Id).ForEach(c => doc.Add(c.AfterCheque));
       var task = new ChequeTask { OrderId = order.Id, CardPayments = order.Items.Where(i => i.Type != Cash).Select(i => new ChequeCardPayment { Name = i.Type.Name }).ToList() };
       var extensions = new CashRegisterChequeExtensions { PastOrderId = order.Status == OrderStatus.Closed ? order.Id : (Guid?)null };
-      chequeProcessors.ForEach(p => p.BeforeDoCheckAction(task, Till, extensions, View));
+      ChequeProcessors.ForEach(p => p.BeforeDoCheckAction(task, Till, extensions, View));
       View.Output.WriteLine("fiscal register:\n" + doc);
-      chequeProcessors.ForEach(p => p.AfterDoCheckAction(task, new PostResult(), Till, View));
+      ChequeProcessors.ForEach(p => p.AfterDoCheckAction(task, new PostResult(), Till, View));
       return doc;
     }
 
@@ -244,12 +244,12 @@ namespace Front
     public void Menu(int? button)
     {
       if (button == null)
-        for (int i = 0; i < buttons.Count; i++) View.Output.WriteLine($"  {i + 1}: {buttons[i].caption}");
+        for (int i = 0; i < MenuButtons.Count; i++) View.Output.WriteLine($"  {i + 1}: {MenuButtons[i].caption}");
       else
-        buttons[button.Value - 1].handler((View, View));
+        MenuButtons[button.Value - 1].handler((View, View));
     }
 
-    public object Operation(string name, string arg) => operations[name](arg);
+    public object Operation(string name, string arg) => ExternalOperations[name](arg);
     #endregion
   }
 }

@@ -59,7 +59,7 @@ namespace VtbQrApi
       listener.BeginGetContext(OnRequest, null);
 
       var body = new StreamReader(ctx.Request.InputStream, Encoding.UTF8).ReadToEnd();
-      var path = ctx.Request.Url.AbsolutePath.Trim('/');
+      var path = ctx.Request.Url.AbsolutePath.Substring(new Uri(prefix).AbsolutePath.Length).Trim('/');
       Console.WriteLine($"{ctx.Request.HttpMethod} /{path}{ctx.Request.Url.Query} {body}");
       int status = 200;
       object reply;
@@ -88,7 +88,8 @@ namespace VtbQrApi
           return new { error = "invalid_request", message = "client_credentials with client_id expected" };
         }
         var token = Guid.NewGuid().ToString("N");
-        tokens[token] = DateTime.Now.AddSeconds(tokenSeconds);
+        // Honoured a few seconds past expires_in, for the two sides' clocks.
+        tokens[token] = DateTime.Now.AddSeconds(tokenSeconds + 5);
         return new { access_token = token, token_type = "Bearer", expires_in = tokenSeconds };
       }
 
@@ -171,7 +172,7 @@ namespace VtbQrApi
       qr.State = "OK";
       qr.TransactionId = "T" + Guid.NewGuid().ToString("N").ToUpper();
       payments[qr.TransactionId] = new Payment { Paid = qr.Amount };
-      return "Paid " + qr.Amount.ToString(CultureInfo.InvariantCulture);
+      return "Paid " + qr.Amount.ToString("0.00", CultureInfo.InvariantCulture);
     }
 
     static void Main(string[] args)
