@@ -191,6 +191,7 @@ namespace Front
 
     public void CancelBill(Order order)
     {
+      if (order.Status != OrderStatus.Bill) throw new InvalidOperationException($"Order {order.Number} has no bill to cancel");
       order.Status = OrderStatus.New;
       OrderBillCancelled.OnNext((order, Till, this));
     }
