@@ -98,11 +98,8 @@ namespace VtbSbpPlugin.Tests
     [Fact]
     public void Timer_ClosesAPaidOrderThroughPayOrder()
     {
-      var order = f.Front.NewOrder(100);
-      var item = f.Front.AddPayment(order, "sbp", 100);
-      PayerPays(Qr(f.Front.Bill(order)));
-      WaitFor(() => order.Status == OrderStatus.Closed);
-      Assert.Equal(PaymentItemStatus.Processed, item.Status);
+      var order = f.PaidOrder(100);
+      Assert.Equal(PaymentItemStatus.Processed, order.Items.Single().Status);
       Assert.Equal(OrderStatusEnum.PAID, Plugin.Storage.GetData(order.Id).status);
     }
 
@@ -156,10 +153,7 @@ namespace VtbSbpPlugin.Tests
     [Fact]
     public void Return_RefundsThePaymentAtTheBank()
     {
-      var order = f.Front.NewOrder(80);
-      f.Front.AddPayment(order, "sbp", 80);
-      PayerPays(Qr(f.Front.Bill(order)));
-      WaitFor(() => order.Status == OrderStatus.Closed);
+      var order = f.PaidOrder(80);
       f.Front.Return(order);
       var data = Plugin.Storage.GetData(order.Id);
       Assert.Equal(OrderStatusEnum.CANCELED, data.status);

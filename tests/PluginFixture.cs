@@ -51,6 +51,16 @@ namespace VtbSbpPlugin.Tests
       Front.OpenSession();
     }
 
+    /// <summary>An order paid through the plugin's QR: billed, paid by the payer, closed by the timer.</summary>
+    public Front.Order PaidOrder(decimal sum)
+    {
+      var order = Front.NewOrder(sum);
+      Front.AddPayment(order, "sbp", sum);
+      PayerPays(Qr(Front.Bill(order)));
+      WaitFor(() => order.Status == Resto.Front.Api.Data.Orders.OrderStatus.Closed);
+      return order;
+    }
+
     public static int FreePort()
     {
       var listener = new TcpListener(IPAddress.Loopback, 0);

@@ -43,10 +43,7 @@ namespace VtbSbpPlugin.Tests
       Assert.Equal(OrderStatusEnum.CANCELED, Plugin.Storage.GetData(unpaid.Id).status);
       Assert.True(SBP.CancelAndReturn(unpaid.Id, out error));
 
-      var paid = f.Front.NewOrder(20);
-      f.Front.AddPayment(paid, "sbp", 20);
-      PayerPays(Qr(f.Front.Bill(paid)));
-      WaitFor(() => paid.Status == OrderStatus.Closed);
+      var paid = f.PaidOrder(20);
       var data = Plugin.Storage.GetData(paid.Id);
       data.sum = 25;
       Assert.False(SBP.CancelAndReturn(paid.Id, out error));
