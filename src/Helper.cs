@@ -80,14 +80,16 @@ namespace Resto.Front.Api.VtbSbpPlugin
         {
           // The QR is rendered locally at error-correction level Q, 20 pixels per module. It is
           // saved as GIF to match the data URI type in CustomerQr.Show.
-          var qrGenerator = new QRCoder.QRCodeGenerator();
-          var qrCodeData = qrGenerator.CreateQrCode(qr, QRCoder.QRCodeGenerator.ECCLevel.Q);
-          var qrCode = new QRCoder.QRCode(qrCodeData);
-          var qrBitmap = qrCode.GetGraphic(20);
-          var ms = new MemoryStream();
-          qrBitmap.Save(ms, ImageFormat.Gif);
-          var byteImage = ms.ToArray();
-          CustomerQr.Show(Settings.Default.before_qr_text, sum, byteImage);
+          using (var qrGenerator = new QRCoder.QRCodeGenerator())
+          using (var qrCodeData = qrGenerator.CreateQrCode(qr, QRCoder.QRCodeGenerator.ECCLevel.Q))
+          using (var qrCode = new QRCoder.QRCode(qrCodeData))
+          using (var qrBitmap = qrCode.GetGraphic(20))
+          using (var ms = new MemoryStream())
+          {
+            qrBitmap.Save(ms, ImageFormat.Gif);
+            var byteImage = ms.ToArray();
+            CustomerQr.Show(Settings.Default.before_qr_text, sum, byteImage);
+          }
         }
 
         if (Settings.Default.qr_display_type == 3)

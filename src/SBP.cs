@@ -96,8 +96,8 @@ namespace Resto.Front.Api.VtbSbpPlugin
         // and dynamic QRs are only marked canceled locally.
         if (data.state == null)
         {
-          if (Settings.Default.use_cash_links)
-            Send(new { data.response.data.data.qrcId }, "POST", "/qr/cash/deactivate");
+          if (Settings.Default.use_cash_links && Send(new { data.response.data.data.qrcId }, "POST", "/qr/cash/deactivate") == null)
+            return false;
           data.status = OrderStatusEnum.CANCELED;
           VtbSbpPlugin.Storage.Save();
           return true;
@@ -234,7 +234,9 @@ namespace Resto.Front.Api.VtbSbpPlugin
           var s0 = webException.Response?.GetResponseStream();
           if (s0 != null)
           {
-            string resp = new StreamReader(s0).ReadToEnd();
+            string resp;
+            using (var reader = new StreamReader(s0))
+              resp = reader.ReadToEnd();
             PluginContext.Log.Info(resp);
             return null;
           }

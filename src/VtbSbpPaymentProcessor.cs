@@ -59,7 +59,7 @@ namespace Resto.Front.Api.VtbSbpPlugin
                 return true;
             }
 
-            if (PluginContext.Operations.GetOrderById(orderId.Value).ResultSum > 0 && !(VtbSbpPlugin.CurrentScreen is Data.Screens.IOrderPayScreen)
+            if (orderId.HasValue && PluginContext.Operations.GetOrderById(orderId.Value).ResultSum > 0 && !(VtbSbpPlugin.CurrentScreen is Data.Screens.IOrderPayScreen)
                 && Settings.Default.use_cash_links
                 && !string.IsNullOrEmpty(Settings.Default.default_cash_link)) 
             {
@@ -109,7 +109,7 @@ namespace Resto.Front.Api.VtbSbpPlugin
                     // revision.
                     if (data != null && !data.fastfood)
                     {
-                        operationService.ChangePaymentItemSum(data.sum, 0, order.ResultSum, paymentItem, PluginContext.Operations.GetOrderById(order.Id), operationService.AuthenticateByPin("12344321"));
+                        operationService.ChangePaymentItemSum(data.sum, 0, order.ResultSum, paymentItem, PluginContext.Operations.GetOrderById(order.Id), operationService.AuthenticateByPin(Settings.Default.pin));
                     }
 
                     return;
@@ -376,7 +376,8 @@ namespace Resto.Front.Api.VtbSbpPlugin
                     // the timeout expired. The payment is still saved as PAID so the record
                     // matches the bank. Then, if cancelled, the money is returned and the payment
                     // fails, kept in the order.
-                    if (verify.data.state == "OK")
+                    // With no state at all, the payment fails as cancelled.
+                    if (verify?.data.state == "OK")
                     {
                         PluginContext.Log.Info("Order is paid");
                         data.status = OrderStatusEnum.PAID;
@@ -385,7 +386,9 @@ namespace Resto.Front.Api.VtbSbpPlugin
 
                         if (cancel)
                         {
-                            SBP.CancelAndReturn(order.Id, out _); // если прошла отмена внешним образом (плагин перезапущен и тд)
+                            // A refund the bank refuses is shown instead: the guest has paid.
+                            if (!SBP.CancelAndReturn(order.Id, out var err)) // если прошла отмена внешним образом (плагин перезапущен и тд)
+                                throw new PaymentActionFailedException(err ?? "Невозможно выполнить возврат", true);
                             PluginContext.Log.Info($"Throw PaymentActionFailedException with keepInOrder = {true}");
                             throw new PaymentActionFailedException("Операция отменена", true);
                         }
@@ -395,7 +398,7 @@ namespace Resto.Front.Api.VtbSbpPlugin
                     {
                         // "NTST" after cancel or timeout triggers a cancel-and-return only when
                         // cash links are in use. Any other non-OK state just fails the payment.
-                        if (cancel && verify.data.state == "NTST") // если время уже неоплачено, но кассовый запрос не сделан
+                        if (cancel && verify?.data.state == "NTST") // если время уже неоплачено, но кассовый запрос не сделан
                         {
                             if (Settings.Default.use_cash_links)
                                 SBP.CancelAndReturn(order.Id, out _);
@@ -469,7 +472,7 @@ namespace Resto.Front.Api.VtbSbpPlugin
         {
             try
             {
-                PluginContext.Log.Info("Return order " + orderId.Value.ToString());
+                PluginContext.Log.Info("Return order " + orderId.ToString());
 
                 // A return requires a saved record for the order. Without one there is no bank
                 // order to cancel.

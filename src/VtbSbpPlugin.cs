@@ -112,7 +112,9 @@ namespace Resto.Front.Api.VtbSbpPlugin
 			subscriptions.Push(PluginContext.Operations.RegisterChequeTaskProcessor(new ChequeTaskProcessor()));
 
 			//refresh timer
-			timer = new Timer(state_callback, null, TimeSpan.FromSeconds(0), Settings.Default.interval);
+			// It starts only once the field holds it, because its callback reschedules it.
+			timer = new Timer(state_callback, null, Timeout.InfiniteTimeSpan, Settings.Default.interval);
+			timer.Change(TimeSpan.FromSeconds(0), Settings.Default.interval);
 
 			// кассовая ссылка из настроек
 			if (Settings.Default.use_single_cashlink && !string.IsNullOrEmpty(Settings.Default.single_cashlink_value))
@@ -390,6 +392,8 @@ namespace Resto.Front.Api.VtbSbpPlugin
 						link.response = new QrResponse { data = new GetQrResponse { data = new QrData { qrcId = qr } }, qr = url };
 
 				} while (action == 1 && link.response == null && ctx.vm.ShowYesNoPopup("Не найдена ссылка с qrId: " + qr, "Повторить ввод?"));
+				// A link the bank did not register is not kept: the action ends as on a cancel.
+				if (link.response == null) return;
 
 				string number;
 				while (true)

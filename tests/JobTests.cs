@@ -137,6 +137,20 @@ namespace VtbSbpPlugin.Tests
       f.Front.View.Input = new StringReader("2\n");
       f.Front.Menu(2);
       Assert.Equal("", Settings.default_cash_link);
+
+      // A link that the bank does not register, its retry declined, is not kept.
+      var server = Settings.server;
+      Settings["server"] = $"http://127.0.0.1:{FreePort()}/";
+      try
+      {
+        f.Front.View.Input = new StringReader("2\n1\nQRC1\nn\nC1\n");
+        f.Front.Menu(1);
+      }
+      finally
+      {
+        Settings["server"] = server;
+      }
+      Assert.Empty(new Storage<System.Collections.Generic.List<CashLink>>("cashlibks.json").GetData());
     }
 
     [Fact]

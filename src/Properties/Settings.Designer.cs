@@ -240,5 +240,14 @@ namespace Resto.Front.Api.VtbSbpPlugin.Properties {
                 return ((string)(this["client_secret"]));
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("12344321")]
+        public string pin {
+            get {
+                return ((string)(this["pin"]));
+            }
+        }
     }
 }
