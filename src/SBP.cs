@@ -231,11 +231,11 @@ namespace Resto.Front.Api.VtbSbpPlugin
         }
         catch (WebException webException)
         {
-          var s0 = webException.Response?.GetResponseStream();
-          if (s0 != null)
+          var stream = webException.Response?.GetResponseStream();
+          if (stream != null)
           {
             string resp;
-            using (var reader = new StreamReader(s0))
+            using (var reader = new StreamReader(stream))
               resp = reader.ReadToEnd();
             PluginContext.Log.Info(resp);
             return null;
@@ -258,8 +258,8 @@ namespace Resto.Front.Api.VtbSbpPlugin
     public static QrResponse GenerateCashLinks(string qrId)
     {
       string response = null;
-      int attemt = 3;
-      while (attemt > 0)
+      int attempts = 3;
+      while (attempts > 0)
       {
         if (string.IsNullOrEmpty(qrId))
         {
@@ -273,8 +273,8 @@ namespace Resto.Front.Api.VtbSbpPlugin
           if (response != null)
             break;
         }
-        attemt--;
-        PluginContext.Log.Info($"Failed on reg cash link. Tries remain {attemt}/3");
+        attempts--;
+        PluginContext.Log.Info($"Failed on reg cash link. Tries remain {attempts}/3");
       }
       if (response == null)
       {

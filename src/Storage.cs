@@ -106,7 +106,7 @@ namespace Resto.Front.Api.VtbSbpPlugin
       storage.Save();
     }
 
-      internal void RemoveAllata()
+    internal void RemoveAllData()
     {
       storage.RemoveAllData();
     }

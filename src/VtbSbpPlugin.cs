@@ -75,7 +75,7 @@ namespace Resto.Front.Api.VtbSbpPlugin
 			PluginContext.Log.Info("UseFZ54: " + use_fz54.ToString());
 
 			ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-			ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback((a, b, c, d) => { return d == SslPolicyErrors.None; });
+			ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback((sender, certificate, chain, sslPolicyErrors) => { return sslPolicyErrors == SslPolicyErrors.None; });
 
 			subscriptions = new Stack<IDisposable>();
 
@@ -87,7 +87,7 @@ namespace Resto.Front.Api.VtbSbpPlugin
 			// payments left over from an earlier session.
 			subscriptions.Push(PluginContext.Notifications.CafeSessionOpening.Subscribe(ctx =>
 			{
-				Storage.RemoveAllata();
+				Storage.RemoveAllData();
 				Storage.Save();
 			}));
 
@@ -708,22 +708,22 @@ namespace Resto.Front.Api.VtbSbpPlugin
 
 					if (!Settings.Default.use_cash_links)
 					{
-						XElement text1 = new XElement(Settings.Default.before_qr_size);
-						text1.Add(new XElement("center", Settings.Default.before_qr_text));
+						XElement before = new XElement(Settings.Default.before_qr_size);
+						before.Add(new XElement("center", Settings.Default.before_qr_text));
 
-						XElement text2 = new XElement(Settings.Default.after_qr_size);
-						text2.Add(new XElement("center", Settings.Default.after_qr_text));
+						XElement after = new XElement(Settings.Default.after_qr_size);
+						after.Add(new XElement("center", Settings.Default.after_qr_text));
 
 						XElement doc = new XElement("doc");
 
-						doc.Add(text1);
+						doc.Add(before);
 
 						XElement qr_elem = new XElement("qrcode", response.qr);
 						qr_elem.SetAttributeValue("size", Settings.Default.qrsize);
 
 						doc.Add(qr_elem);
 
-						doc.Add(text2);
+						doc.Add(after);
 
 						if (!use_fz54 && !(order is IDeliveryOrder)) Helper.Show(response.qr, sum);
 
