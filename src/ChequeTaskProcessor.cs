@@ -32,8 +32,6 @@ namespace Resto.Front.Api.VtbSbpPlugin
         if (chequeExtensions.PastOrderId.HasValue)
         {
           PluginContext.Log.Info("BeforeDoCheckAction with chequeTask: " + Newtonsoft.Json.JsonConvert.SerializeObject(chequeTask));
-          var payment = chequeTask.CardPayments.Where(x => x.Name == VtbSbpPlugin.PaymentType.Name).FirstOrDefault();
-         
         }
         return null;
       }

@@ -14,11 +14,11 @@ namespace Resto.Front.Api.VtbSbpPlugin
     private Display(string com)
     {
       sp = new SerialPort(com);
-      sp.BaudRate = 2400;;
+      sp.BaudRate = 2400;
       sp.Open();
 
       // Logs every line the device sends, for the life of the process.
-      System.Threading.Tasks.Task.Run(async () =>
+      System.Threading.Tasks.Task.Run(() =>
       {
         while (true)
         {

@@ -50,8 +50,8 @@ namespace Resto.Front.Api.VtbSbpPlugin
           delim,
           qrMode,
           sizeDelim,
-          (byte)((bytes.Length >> 8)  ),
-          (byte)((bytes.Length >>  0)),
+          (byte)(bytes.Length >> 8),
+          (byte)bytes.Length,
         };
         data.AddRange(bytes);
         data.Add(delim);

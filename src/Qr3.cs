@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO.Ports;
 using System.Text;
 using System.Threading.Tasks;
@@ -26,7 +25,7 @@ namespace Resto.Front.Api.VtbSbpPlugin
 
       // Logs each line the device sends. No ReadTimeout is set, so ReadLine waits indefinitely,
       // and the loop runs for the process lifetime.
-      Task.Run(async () =>
+      Task.Run(() =>
       {
         while (true)
         {
@@ -53,9 +52,7 @@ namespace Resto.Front.Api.VtbSbpPlugin
     {
       try
       {
-        List<byte> data = new List<byte>();
-        data.AddRange(Encoding.UTF8.GetBytes("[QR]" + qr + "\r\n"));
-        Send(data.ToArray());
+        Send(Encoding.UTF8.GetBytes("[QR]" + qr + "\r\n"));
       }
       catch (Exception ex)
       {
@@ -70,9 +67,7 @@ namespace Resto.Front.Api.VtbSbpPlugin
     {
       try
       {
-        List<byte> data = new List<byte>();
-        data.AddRange(Encoding.UTF8.GetBytes("[V]\r\n"));
-        Send(data.ToArray());
+        Send(Encoding.UTF8.GetBytes("[V]\r\n"));
       }
       catch (Exception ex)
       {
@@ -84,9 +79,7 @@ namespace Resto.Front.Api.VtbSbpPlugin
     {
       try
       {
-        List<byte> data = new List<byte>();
-        data.AddRange(Encoding.UTF8.GetBytes("[CQ]\r\n"));
-        Send(data.ToArray());
+        Send(Encoding.UTF8.GetBytes("[CQ]\r\n"));
       }
       catch (Exception ex)
       {
@@ -98,9 +91,7 @@ namespace Resto.Front.Api.VtbSbpPlugin
     {
       try
       {
-        List<byte> data = new List<byte>();
-        data.AddRange(Encoding.UTF8.GetBytes("[OFF]\r\n"));
-        Send(data.ToArray());
+        Send(Encoding.UTF8.GetBytes("[OFF]\r\n"));
       }
       catch (Exception ex)
       {

@@ -64,8 +64,6 @@ namespace Resto.Front.Api.VtbSbpPlugin
 
 		public static bool use_fz54 = false;
 
-		private bool order_billing;
-
 		public VtbSbpPlugin()
 		{
 			Storage = new ListStorage<SbpData>("data.json");
@@ -127,7 +125,7 @@ namespace Resto.Front.Api.VtbSbpPlugin
 				string url = "";
 				if (val.Contains("/"))
 				{
-					url = val.ToString();
+					url = val;
 					val = val.Split('/').Last();
 				}
 
@@ -268,10 +266,10 @@ namespace Resto.Front.Api.VtbSbpPlugin
 								// "%" is turned into "\\" so that Regex.Unescape decodes the
 								// escaped characters, and char 16 is turned into a space, as in
 								// BillCheque.
-								PluginContext.Log.Info("Message: " + Regex.Unescape(result?.data?.message?.Replace("%", "\\") ?? "OK").Replace(((char)16).ToString(), " "));
+								PluginContext.Log.Info("Message: " + Regex.Unescape(result?.data?.message?.Replace("%", "\\") ?? "OK").Replace('\u0010', ' '));
 							}
 
-							ctx.vm.ShowOkPopup("Результат операции", result == null ? "Timeout" : Regex.Unescape(result.data?.message?.Replace("%", "\\") ?? "OK").Replace(((char)16).ToString(), " "));
+							ctx.vm.ShowOkPopup("Результат операции", result == null ? "Timeout" : Regex.Unescape(result.data?.message?.Replace("%", "\\") ?? "OK").Replace('\u0010', ' '));
 						}
 						catch (Exception ex)
 						{
@@ -381,7 +379,7 @@ namespace Resto.Front.Api.VtbSbpPlugin
 
 						if (qr.Contains("/"))
 						{
-							url = qr.ToString();
+							url = qr;
 							qr = qr.Split('/').Last();
 						}
 						if (qr == null) return;
@@ -486,7 +484,7 @@ namespace Resto.Front.Api.VtbSbpPlugin
 							continue;
 						}
 
-						GetQrStateResponse state = response?.data;
+						GetQrStateResponse state = response.data;
 						PluginContext.Log.Info("статус заказа " + (state?.state ?? "<NULL>"));
 
 						// A reply without a state is neither cancelled nor paid here, so the record
@@ -633,8 +631,6 @@ namespace Resto.Front.Api.VtbSbpPlugin
 				// so no payment notification can arrive for it.
 				var paymentItem = PluginContext.Operations.TryGetOrderById(orderId)?.Payments.FirstOrDefault(a => a.Type.Id == PaymentType.Id);
 
-				var data = Storage.GetData(orderId);
-
 				if (paymentItem == null)
 				{
 					//отменяем платеж, чтобы по нему не приходили нотификации об оплате
@@ -687,7 +683,7 @@ namespace Resto.Front.Api.VtbSbpPlugin
 				{
 					//обрабатываем экранированные юникодовые символы, заменяем % на \ - чтобы Regex его распознал, как экран
 					//и заменяем странный символ 16 пробелом, т.к. рекс его еще воспринимает странно и не может экранировать :)
-					PluginContext.Operations.AddNotificationMessage(Regex.Unescape(response.data?.message?.Replace("%", "\\") ?? "ERRROR").Replace(((char)16).ToString(), " "), "Alfa");
+					PluginContext.Operations.AddNotificationMessage(Regex.Unescape(response.data?.message?.Replace("%", "\\") ?? "ERRROR").Replace('\u0010', ' '), "Alfa");
 					return null;
 				}
 
