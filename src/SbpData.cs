@@ -4,10 +4,10 @@ namespace Resto.Front.Api.VtbSbpPlugin
 {
   public class CancelRequest
   {
+    public string transactionId { get; set; }
     /// <summary>
     /// The sum to refund, not always the whole payment.
     /// </summary>
-    public string transactionId { get; set; }
     public decimal amount { get; set; }
   }
 
