@@ -7,7 +7,6 @@ using Resto.Front.Api.Devices;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.UI;
 using System;
-using System.Linq;
 
 namespace Resto.Front.Api.VtbSbpPlugin
 {

@@ -202,7 +202,7 @@ namespace Front
       var doc = new XElement("doc", new XElement("center", $"Cheque, order {order.Number}"),
         order.Items.Select(i => new XElement("left", i.Type.Name + " " + i.Sum)));
       CashChequePrinting.Fire(order.Id).ForEach(c => doc.Add(c.AfterCheque));
-      var task = new ChequeTask { OrderId = order.Id, CardPayments = order.Items.Where(i => i.Type != Cash).Select(i => new ChequeCardPayment { Name = i.Type.Name }).ToList() };
+      var task = new ChequeTask { OrderId = order.Id };
       var extensions = new CashRegisterChequeExtensions { PastOrderId = order.Status == OrderStatus.Closed ? order.Id : (Guid?)null };
       ChequeProcessors.ForEach(p => p.BeforeDoCheckAction(task, Till, extensions, View));
       View.Output.WriteLine("fiscal register:\n" + doc);

@@ -220,15 +220,9 @@ namespace Resto.Front.Api.Data.Device.Results
 
 namespace Resto.Front.Api.Data.Device.Tasks
 {
-  public class ChequeCardPayment
-  {
-    public string Name { get; set; }
-  }
-
   /// <summary>A fiscal cheque the front is about to print for an order.</summary>
   public class ChequeTask
   {
     public Guid OrderId { get; set; }
-    public List<ChequeCardPayment> CardPayments { get; set; } = new List<ChequeCardPayment>();
   }
 }
